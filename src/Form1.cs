@@ -153,7 +153,7 @@ namespace JDTest
             private static extern void GetWindowsDirectory(StringBuilder WinDir, int count);
             public IniFile(string inipath)
             {
-                if ((inipath.Substring(2, 1) == ":") || inipath.StartsWith("\\\\"))
+                if ((inipath.Substring(1, 1) == ":") || inipath.StartsWith("\\\\"))
                     Path = inipath;
                 else
                     Path = getWindowsDir() + "\\" + inipath; 

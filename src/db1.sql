@@ -1,0 +1,8 @@
+CREATE TABLE Tele (
+  id TEXT,
+  devid TEXT,
+  s TEXT,
+  t DATETIME,
+  k INTEGER,
+  wav TEXT
+);
