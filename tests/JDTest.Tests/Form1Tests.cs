@@ -35,7 +35,7 @@ namespace JDTest.Tests
             Directory.Delete(dir, true);
         }
 
-        private Form1 Start()
+        private void Start()
         {
             form = new Form1();
             form.dbFileName = Path.Combine(dir, "db1.mdb");
@@ -43,19 +43,17 @@ namespace JDTest.Tests
             using (SqliteConnection db = new SqliteConnection("Data Source=" + form.dbFileName))
             {
                 db.Open();
-                new SqliteCommand(File.ReadAllText("db1.sql"), db).ExecuteNonQuery();
+                new SqliteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db1.sql")), db).ExecuteNonQuery();
             }
             form.Show();
-            return form;
         }
 
         private Control Find(string name) => form.Controls[name];
 
-        private Form1 Opened()
+        private void Opened()
         {
             Start();
             ((Button)Find("button2")).PerformClick();
-            return form;
         }
 
         /// <summary>Appends one message to the port and returns what the log shows for it.</summary>
