@@ -82,7 +82,7 @@ namespace AxJDCompPort
 
         public void Open()
         {
-            position = File.Exists(port) ? File.ReadAllBytes(port).Length : 0;
+            position = File.Exists(port) ? (int)new FileInfo(port).Length : 0;
             timer.Start();
             OnOpen?.Invoke(this, EventArgs.Empty);
         }
