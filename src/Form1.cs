@@ -333,19 +333,23 @@ namespace JDTest
              * 年后两位+月日+时分秒+毫秒（3位数字）
              * 15位数字串
              * */
-            string id = DateTime.Now.ToString("yyMMddhhmmssfff");
+            string id = DateTime.Now.ToString("yyMMddHHmmssfff");
 
             OleDbConnection myConn = new OleDbConnection(connectionString());
             myConn.Open();
-
-            OleDbCommand myCommand = new OleDbCommand("Insert Into Tele (id, devid, s, t) Values(?, ?, ?, ?)", myConn);
-            myCommand.Parameters.AddWithValue("@id", id);
-            myCommand.Parameters.AddWithValue("@devid", devid ?? "");
-            myCommand.Parameters.AddWithValue("@s", s ?? "");
-            myCommand.Parameters.Add("@t", OleDbType.Date).Value = t;
-            myCommand.ExecuteNonQuery();
-            
-            myConn.Close();
+            try
+            {
+                OleDbCommand myCommand = new OleDbCommand("Insert Into Tele (id, devid, s, t) Values(?, ?, ?, ?)", myConn);
+                myCommand.Parameters.AddWithValue("@id", id);
+                myCommand.Parameters.AddWithValue("@devid", devid ?? "");
+                myCommand.Parameters.AddWithValue("@s", s ?? "");
+                myCommand.Parameters.Add("@t", OleDbType.Date).Value = t;
+                myCommand.ExecuteNonQuery();
+            }
+            finally
+            {
+                myConn.Close();
+            }
 
             return id;
         }
@@ -354,36 +358,40 @@ namespace JDTest
         {
             OleDbConnection myConn = new OleDbConnection(connectionString());
             myConn.Open();
-
-            OleDbCommand myCommand = new OleDbCommand();
-            myCommand.Connection = myConn;
-
-            // k stores the status as its byte value, for example Talk becomes 2.
-            string SQL = "Update Tele Set k=";
-            SQL += (byte)pk.b;
-
-            // OLE DB matches "?" by position, so parameters must be added in the same order the
-            // placeholders appear: wav, id, devid. File.Exists returns false for a directory, so
-            // an empty wavfile skips the wav column.
-            if (File.Exists(wavPath + pk.wavfile))
+            try
             {
-                SQL += ", wav=?";
-                myCommand.Parameters.AddWithValue("@wav", pk.wavfile ?? "");
+                OleDbCommand myCommand = new OleDbCommand();
+                myCommand.Connection = myConn;
+
+                // k stores the status as its byte value, for example Talk becomes 2.
+                string SQL = "Update Tele Set k=";
+                SQL += (byte)pk.b;
+
+                // OLE DB matches "?" by position, so parameters must be added in the same order the
+                // placeholders appear: wav, id, devid. File.Exists returns false for a directory, so
+                // an empty wavfile skips the wav column.
+                if (File.Exists(wavPath + pk.wavfile))
+                {
+                    SQL += ", wav=?";
+                    myCommand.Parameters.AddWithValue("@wav", pk.wavfile ?? "");
+                }
+
+                SQL += " Where id=?";
+                myCommand.Parameters.AddWithValue("@id", pk.id ?? "");
+
+                if (pk.b == JDStatus.Talk)
+                {
+                    SQL += " and devid=?";
+                    myCommand.Parameters.AddWithValue("@devid", pk.devid ?? "");
+                }
+
+                myCommand.CommandText = SQL;
+                myCommand.ExecuteNonQuery();
             }
-
-            SQL += " Where id=?";
-            myCommand.Parameters.AddWithValue("@id", pk.id ?? "");
-
-            if (pk.b == JDStatus.Talk)
+            finally
             {
-                SQL += " and devid=?";
-                myCommand.Parameters.AddWithValue("@devid", pk.devid ?? "");
+                myConn.Close();
             }
-
-            myCommand.CommandText = SQL;
-            myCommand.ExecuteNonQuery();
-            
-            myConn.Close();
         }
 
         private void axJDComponent1_OnRead(object sender, AxJDCompPort.IJDComponentEvents_OnReadEvent e)
@@ -414,6 +422,7 @@ namespace JDTest
                     // other T is treated as the start of an outgoing dial.
                     if ( ( pk.b == JDStatus.Ring ) && (pk.keyInterval() < 3000 ) )
                     {
+                        pk.setStatus(JDStatus.Talk); 
                         // An empty id means no caller record has been read for this ring, so there
                         // is no row to update.
                         if (pk.id != "")
@@ -421,7 +430,6 @@ namespace JDTest
                             textBox1.AppendText(e.devid + "  接听来电\r\n");
                             updateRecord(pk);
                         }
-                        pk.setStatus(JDStatus.Talk); 
                     }
                     else
                     {

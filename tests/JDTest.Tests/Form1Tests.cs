@@ -201,7 +201,7 @@ namespace JDTest.Tests
             Send("KEY 1 R");
             Send("READ 1 13800138000 a.wav");
             Assert.Equal("1  T\r\n1  接听来电\r\n", Send("KEY 1 T"));
-            Assert.Equal(new object[] { 1L, DBNull.Value }, Rows().Single().Skip(4));
+            Assert.Equal(new object[] { 2L, DBNull.Value }, Rows().Single().Skip(4));
             File.WriteAllText(Path.Combine(dir, "a.wav"), "RIFF");
             Assert.Equal("1  H\r\n录音：a.wav\r\n", Send("KEY 1 H"));
             Assert.Equal(new object[] { 2L, "a.wav" }, Rows().Single().Skip(4));
