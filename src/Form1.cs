@@ -189,7 +189,7 @@ namespace JDTest
                 // Values longer than the 255-character buffer come back truncated. If the key is
                 // missing, Default is returned.
                 StringBuilder temp = new StringBuilder(255);
-                int i = GetPrivateProfileString(Section, Key, Default, temp, 255, this . Path);
+                GetPrivateProfileString(Section, Key, Default, temp, 255, this . Path);
                 return temp.ToString();
 
             }
