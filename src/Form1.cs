@@ -231,7 +231,7 @@ namespace JDTest
             /// </summary>
             public int keyInterval()
             {
-                return (int)((DateTime . Now . Ticks - t . Ticks)/10000L);
+                return (int)((DateTime . Now . Ticks - t . Ticks)/TimeSpan.TicksPerMillisecond);
             }
 
             public void setStatus( JDStatus status )
