@@ -214,7 +214,7 @@ namespace JDTest
             public string devid;
             public string wavfile;
             public DateTime t;
-            public JDStatus b;
+            public JDStatus status;
 
             public void initPressKey()
             {
@@ -222,7 +222,7 @@ namespace JDTest
                 devid = "";
                 wavfile = "";
                 t = DateTime.Now;
-                b = JDStatus.Idel;
+                status = JDStatus.Idel;
             }
 
             /// <summary>
@@ -236,7 +236,7 @@ namespace JDTest
 
             public void setStatus( JDStatus status )
             {
-                b = status;
+                this.status = status;
                 t = DateTime.Now;
             }
         }
@@ -286,7 +286,7 @@ namespace JDTest
 
             for (byte i = 0; i < DEVCOUNT; i++)
             {
-                if (aPK[i].b == JDStatus.Dial)
+                if (aPK[i].status == JDStatus.Dial)
                     return aPK[i];
             }
 
@@ -365,7 +365,7 @@ namespace JDTest
 
                 // k stores the status as its byte value, for example Talk becomes 2.
                 string SQL = "Update Tele Set k=";
-                SQL += (byte)pk.b;
+                SQL += (byte)pk.status;
 
                 // OLE DB matches "?" by position, so parameters must be added in the same order the
                 // placeholders appear: wav, id, devid. File.Exists returns false for a directory, so
@@ -379,7 +379,7 @@ namespace JDTest
                 SQL += " Where id=?";
                 myCommand.Parameters.AddWithValue("@id", pk.id ?? "");
 
-                if (pk.b == JDStatus.Talk)
+                if (pk.status == JDStatus.Talk)
                 {
                     SQL += " and devid=?";
                     myCommand.Parameters.AddWithValue("@devid", pk.devid ?? "");
@@ -420,7 +420,7 @@ namespace JDTest
                 case "T":
                     // A T that comes within 3 s of a ring means an incoming call was answered. Any
                     // other T is treated as the start of an outgoing dial.
-                    if ( ( pk.b == JDStatus.Ring ) && (pk.keyInterval() < 3000 ) )
+                    if ( ( pk.status == JDStatus.Ring ) && (pk.keyInterval() < 3000 ) )
                     {
                         pk.setStatus(JDStatus.Talk); 
                         // An empty id means no caller record has been read for this ring, so there

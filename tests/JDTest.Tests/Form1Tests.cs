@@ -119,7 +119,7 @@ namespace JDTest.Tests
             Assert.Equal("1  R\r\n", Send("KEY 1 R"));
             ((Button)Find("button2")).PerformClick();
             Assert.Equal("JD Open\r\n", Find("textBox1").Text);
-            Assert.All(form.aPK, pk => Assert.True(pk.devid == "" && pk.id == "" && pk.b == JDStatus.Idel));
+            Assert.All(form.aPK, pk => Assert.True(pk.devid == "" && pk.id == "" && pk.status == JDStatus.Idel));
         }
 
         [Fact]
@@ -152,13 +152,13 @@ namespace JDTest.Tests
             Opened();
             Send("KEY 1 R");
             Send("KEY 1 T");
-            Assert.Equal(JDStatus.Talk, form.aPK[0].b);
+            Assert.Equal(JDStatus.Talk, form.aPK[0].status);
             Send("KEY 2 R");
             form.aPK[1].t = DateTime.Now.AddSeconds(-4);
             Send("KEY 2 T");
-            Assert.Equal(JDStatus.Dial, form.aPK[1].b);
+            Assert.Equal(JDStatus.Dial, form.aPK[1].status);
             Send("KEY 3 T");
-            Assert.Equal(JDStatus.Dial, form.aPK[2].b);
+            Assert.Equal(JDStatus.Dial, form.aPK[2].status);
         }
 
         [Fact]
@@ -177,7 +177,7 @@ namespace JDTest.Tests
             Send("KEY 2 H");
             Send("KEY 5 T");
             Assert.Equal(new[] { "1", "2", "3", "4" }, form.aPK.Select(pk => pk.devid));
-            Assert.Equal(new[] { JDStatus.Talk, JDStatus.Idel, JDStatus.Ring, JDStatus.Ring }, form.aPK.Select(pk => pk.b).ToArray());
+            Assert.Equal(new[] { JDStatus.Talk, JDStatus.Idel, JDStatus.Ring, JDStatus.Ring }, form.aPK.Select(pk => pk.status).ToArray());
         }
 
         [Fact]
@@ -215,7 +215,7 @@ namespace JDTest.Tests
             Send("READ 1 13800138000 a.wav");
             Assert.Equal("1  H\r\n", Send("KEY 1 H"));
             Assert.Equal(new object[] { DBNull.Value, DBNull.Value }, Rows().Single().Skip(4));
-            Assert.True(form.aPK[0].b == JDStatus.Idel && form.aPK[0].id == "" && form.aPK[0].wavfile == "");
+            Assert.True(form.aPK[0].status == JDStatus.Idel && form.aPK[0].id == "" && form.aPK[0].wavfile == "");
         }
 
         [Fact]
